@@ -515,8 +515,10 @@ namespace TelegramBootNotifier
 
         private void HideToTray()
         {
-            Hide();
+            // ShowInTaskbar first: changing it makes the window anew, and Mono maps a window that
+            // is made anew even while the form is hidden.
             ShowInTaskbar = false;
+            Hide();
             isHidden = true;
             trayIcon.ShowBalloonTip(1000, "Telegram Boot Notifier", 
                 "Программа скрыта в трей", ToolTipIcon.Info);

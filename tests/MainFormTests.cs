@@ -40,12 +40,12 @@ namespace TelegramBootNotifier.Tests
             Ui.Run(form, () => shown, () =>
             {
                 Ui.Menu(form, "Показать окно");
-                Assert.True(form.Visible);
+                Assert.True(Ui.OnScreen(form));
                 form.Controls.OfType<Button>().First(b => b.Text == "Скрыть в трей").PerformClick();
-                Assert.False(form.Visible);
+                Assert.False(Ui.OnScreen(form));
                 Ui.Menu(form, "Показать окно");
                 form.Close();
-                Assert.False(form.Visible);
+                Assert.False(Ui.OnScreen(form));
                 Assert.False(form.IsDisposed);
                 return true;
             });

@@ -96,6 +96,14 @@ namespace TelegramBootNotifier.Tests
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
+        /// <summary>Whether the form's window is mapped on the X display, as Mono's own window record says.</summary>
+        public static bool OnScreen(Form form)
+        {
+            var hwnd = typeof(Form).Assembly.GetType("System.Windows.Forms.Hwnd")
+                .GetMethod("ObjectFromHandle", BindingFlags.Public | BindingFlags.Static).Invoke(null, new object[] { form.Handle });
+            return Field<bool>(hwnd, "mapped");
+        }
+
         public static bool Menu(MainForm form, string text)
         {
             Field<ContextMenuStrip>(form, "trayMenu").Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick();
