@@ -77,7 +77,7 @@ namespace TelegramBootNotifier
             }
 
             // Minimized and left out of the taskbar before the handle exists, so the window does
-            // not flash at startup. OnLoad hides it again, because Application.Run shows the main
+            // not flash at startup. OnShown hides it again, because Application.Run shows the main
             // form anyway.
             WindowState = FormWindowState.Minimized;
             ShowInTaskbar = false;
@@ -615,11 +615,11 @@ namespace TelegramBootNotifier
             base.OnFormClosing(e);
         }
 
-        protected override void OnLoad(EventArgs e)
+        protected override void OnShown(EventArgs e)
         {
-            base.OnLoad(e);
-            // Application.Run makes the form visible after the constructor called Hide. This
-            // undoes that while the form is still meant to sit in the tray.
+            base.OnShown(e);
+            // Application.Run makes the form visible after the constructor called Hide, and after
+            // Load. This undoes that once it is shown, while it is still meant to sit in the tray.
             if (isHidden)
             {
                 Hide();

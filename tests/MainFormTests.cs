@@ -32,13 +32,15 @@ namespace TelegramBootNotifier.Tests
         }
 
         [Fact]
-        public void StatusWindowShowsAndHidesToTray()
+        public void StatusWindowStartsHiddenShowsAndHidesToTray()
         {
             var form = new MainForm();
             bool shown = false;
             form.Shown += (s, e) => shown = true;
             Ui.Run(form, () => shown, () =>
             {
+                Assert.False(Ui.OnScreen(form));
+                Assert.True(Ui.Field<NotifyIcon>(form, "trayIcon").Visible);
                 Ui.Menu(form, "Показать окно");
                 Assert.True(Ui.OnScreen(form));
                 form.Controls.OfType<Button>().First(b => b.Text == "Скрыть в трей").PerformClick();
