@@ -22,6 +22,10 @@ namespace TelegramBootNotifier
         private Config config;
         private HttpClient httpClient;
         private bool isHidden = false;
+
+        // Адрес Bot API: TELEGRAM_API_URL, если задана (например, локальная замена сервера)
+        private static string ApiUrl =>
+            Environment.GetEnvironmentVariable("TELEGRAM_API_URL") ?? "https://api.telegram.org";
         
         private class Config
         {
@@ -442,7 +446,7 @@ namespace TelegramBootNotifier
 
                 // The token is part of the URL path, so it is inserted as is. Only the text is
                 // percent-escaped in the form body below; chat_id is sent unescaped.
-                string url = "https://api.telegram.org/bot" + config.Token + "/sendMessage";
+                string url = ApiUrl + "/bot" + config.Token + "/sendMessage";
                 
                 var parameters = new StringContent(
                     "chat_id=" + config.ChatId + "&text=" + 
@@ -822,7 +826,7 @@ namespace TelegramBootNotifier
                     lblStatus.ForeColor = Color.Blue;
                     btnGetChatId.Enabled = false;
 
-                    string url = "https://api.telegram.org/bot" + txtToken.Text + "/getUpdates";
+                    string url = ApiUrl + "/bot" + txtToken.Text + "/getUpdates";
                     var response = await httpClient.GetAsync(url);
                     
                     var content = await response.Content.ReadAsStringAsync();
@@ -928,7 +932,7 @@ namespace TelegramBootNotifier
                                    "📅 Дата и время: " + dateTime + "\n" +
                                    "💻 Имя ПК: " + Environment.MachineName;
 
-                    string url = "https://api.telegram.org/bot" + txtToken.Text + "/sendMessage";
+                    string url = ApiUrl + "/bot" + txtToken.Text + "/sendMessage";
                     
                     var parameters = new StringContent(
                         "chat_id=" + txtChatId.Text + "&text=" + 

@@ -110,6 +110,17 @@ namespace TelegramBootNotifier.Tests
             return true;
         }
 
+        /// <summary>The settings dialog that Настройки opened, or null while none is open.</summary>
+        public static MainForm.SettingsForm Dialog()
+        {
+            return Application.OpenForms.OfType<MainForm.SettingsForm>().FirstOrDefault();
+        }
+
+        public static void Click(Form dialog, string button)
+        {
+            Field<Button>(dialog, button).PerformClick();
+        }
+
         /// <summary>The text of the label that starts with prefix, found as UpdateStatusLabels finds it.</summary>
         public static string Label(Control parent, string prefix)
         {
