@@ -454,10 +454,15 @@ namespace TelegramBootNotifier
                     Encoding.UTF8,
                     "application/x-www-form-urlencoded");
 
-                // The response is not read or checked, so a reply from Telegram with "ok": false
-                // still leads to the "sent" balloon below. Only a thrown exception, such as a
-                // network failure, skips it.
-                await httpClient.PostAsync(url, parameters);
+                // A wrong token or chat id gets "ok": false from Telegram. Its description goes to
+                // the catch below, which shows it in the tray as it does a network failure.
+                var response = await httpClient.PostAsync(url, parameters);
+                var content = await response.Content.ReadAsStringAsync();
+                using (JsonDocument doc = JsonDocument.Parse(content))
+                {
+                    if (!doc.RootElement.GetProperty("ok").GetBoolean())
+                        throw new Exception(doc.RootElement.GetProperty("description").GetString());
+                }
                 
                 trayIcon.ShowBalloonTip(3000, "Сообщение отправлено",
                     "Telegram уведомление о включении ПК отправлено",
@@ -465,7 +470,7 @@ namespace TelegramBootNotifier
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Ошибка отправки: " + ex.Message);
+                trayIcon.ShowBalloonTip(3000, "Ошибка отправки", ex.Message, ToolTipIcon.Error);
             }
         }
 
@@ -652,6 +657,7 @@ namespace TelegramBootNotifier
             {
                 InitializeComponent();
                 httpClient = new HttpClient();
+                this.Disposed += (s, ev) => httpClient.Dispose();
             }
 
             private void InitializeComponent()
