@@ -813,7 +813,8 @@ namespace TelegramBootNotifier
             private void CheckGetChatIdButton()
             {
                 // The button is enabled only when the token box is not empty. This runs on every
-                // token edit, and again after a request finishes.
+                // token edit and when the dialog loads; after a request, the finally in
+                // BtnGetChatId_Click enables it on its own.
                 btnGetChatId.Enabled = !string.IsNullOrEmpty(txtToken.Text);
             }
 
@@ -946,8 +947,8 @@ namespace TelegramBootNotifier
                         Encoding.UTF8,
                         "application/x-www-form-urlencoded");
 
-                    // Unlike the boot message, the test reads the reply, so a wrong token or chat
-                    // ID shows Telegram's description here.
+                    // The reply is read, so a wrong token or chat ID shows Telegram's description
+                    // here.
                     var response = await httpClient.PostAsync(url, parameters);
                     var content = await response.Content.ReadAsStringAsync();
                     
