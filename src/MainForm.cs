@@ -406,10 +406,9 @@ namespace TelegramBootNotifier
                     {
                         if (config.AutoStart)
                         {
-                            string app = Application.ExecutablePath;
                             // The path is quoted so that Windows reads a path containing spaces as
                             // one executable.
-                            key.SetValue("TelegramBootNotifier", "\"" + app + "\"");
+                            key.SetValue("TelegramBootNotifier", "\"" + Application.ExecutablePath + "\"");
                         }
                         else
                         {
